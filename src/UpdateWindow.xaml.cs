@@ -2,9 +2,9 @@ using System.Windows;
 
 namespace RalsaVex.Bootstrapper;
 
-public partial class MainWindow : Window
+public partial class UpdateWindow : Window
 {
-    public MainWindow()
+    public UpdateWindow()
     {
         // Loads the paired XAML layout; named elements stay null until this runs.
         InitializeComponent();
