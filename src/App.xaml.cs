@@ -491,7 +491,7 @@ public partial class App : Application
         File.Move(source, dest);
     }
 
-    private static HttpClient CreateHttpClient(TimeSpan? timeout = null)
+    internal static HttpClient CreateHttpClient(TimeSpan? timeout = null)
     {
         // The handler is shared, so it must not be disposed together with this client.
         var client = new HttpClient(SharedSslHandler, disposeHandler: false);

@@ -18,12 +18,7 @@ public sealed class TelemetryService
     {
         try
         {
-            // The shared handler stays alive for the program's other clients, so it is not
-            // disposed with this one.
-            using var http = new HttpClient(App.SharedSslHandler, disposeHandler: false)
-            {
-                Timeout = TimeSpan.FromSeconds(5)
-            };
+            using var http = App.CreateHttpClient(timeout: TimeSpan.FromSeconds(5));
             http.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0 RalsaVexBootstrapper");
 
             using var resp = await http.PostAsJsonAsync(
