@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
@@ -74,7 +75,9 @@ public partial class App : Application
             {
                 await RunUpdateFlowAsync(vm);
             }
-            catch (OperationCanceledException)
+            // An HttpClient timeout also surfaces as a cancellation; it is a failure, so it takes the
+            // failure path below and shows the error box when there is no cached installer.
+            catch (OperationCanceledException ex) when (ex.InnerException is not TimeoutException)
             {
                 await _telemetry.TrackAsync("update_cancelled");
 
@@ -223,6 +226,10 @@ public partial class App : Application
 
             await DownloadWithProgressAsync(info.Url, tempNew, progress, _downloadCts.Token);
 
+            // Progress posts its reports to the dispatcher; yielding lets the pending ones run
+            // first, so they cannot bring the cleared texts back during verification.
+            await System.Windows.Threading.Dispatcher.Yield();
+
             vm.IsCancelVisible = false;
             vm.IsPercentVisible = false;
             vm.SpeedText = "";
@@ -254,11 +261,11 @@ public partial class App : Application
         catch (Exception)
         {
             // After a failure, a hash mismatch included, the cached installer is launched if
-            // present. That cached copy may be an older version.
-            await _telemetry.TrackAsync("update_failed");
-
+            // present. That cached copy may be an older version. Without one, the rethrow reaches
+            // OnStartup, which reports update_failed itself.
             if (File.Exists(MainInstallerPath))
             {
+                await _telemetry.TrackAsync("update_failed");
                 await SetStatusAsync(vm, "Update failed. Starting cached installer...", indeterminate: true);
 
                 vm.IsCancelVisible = false;
@@ -294,11 +301,24 @@ public partial class App : Application
 
     private static void StartProcess(string exePath)
     {
-        Process.Start(new ProcessStartInfo
+        try
         {
-            FileName = exePath,
-            UseShellExecute = true
-        });
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = exePath,
+                UseShellExecute = true
+            });
+        }
+        catch (Win32Exception ex)
+        {
+            // A failed start, e.g. a declined elevation prompt, is shown once here. Letting it reach
+            // the failure handlers would start the same installer again.
+            System.Windows.MessageBox.Show(
+                "Could not start the installer.\n\nDetails: " + ex.Message,
+                "RalsaVex Setup — Error",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
     }
 
     private static async Task DownloadWithProgressAsync(
