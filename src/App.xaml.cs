@@ -106,7 +106,7 @@ public partial class App : Application
                     return;
                 }
 
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     "Could not start the installer.\n\n" +
                     "Please check your internet connection and try again.\n\n" +
                     "Details: " + ex.Message,
@@ -291,7 +291,7 @@ public partial class App : Application
     {
         // The dispatcher is used because this can be called after awaits that may resume off the
         // UI thread.
-        await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+        await Application.Current.Dispatcher.InvokeAsync(() =>
         {
             vm.StatusText = text;
             vm.IsIndeterminate = indeterminate;
@@ -313,7 +313,7 @@ public partial class App : Application
         {
             // A failed start, e.g. a declined elevation prompt, is shown once here. Letting it reach
             // the failure handlers would start the same installer again.
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "Could not start the installer.\n\nDetails: " + ex.Message,
                 "RalsaVex Setup — Error",
                 MessageBoxButton.OK,
@@ -498,7 +498,7 @@ public partial class App : Application
             }
             catch (IOException) when (attempt < delays.Length - 1)
             {
-                System.Threading.Thread.Sleep(delays[attempt]);
+                Thread.Sleep(delays[attempt]);
             }
         }
 
