@@ -436,9 +436,9 @@ public partial class App : Application
 
         // The ticks query string and the no-cache header stop proxies or CDNs from serving a stale
         // manifest.
-        var noCache = ManifestUrl + "?ts=" + DateTime.UtcNow.Ticks;
+        var noCacheUrl = ManifestUrl + "?ts=" + DateTime.UtcNow.Ticks;
 
-        var json = await http.GetStringAsync(noCache, ct);
+        var json = await http.GetStringAsync(noCacheUrl, ct);
 
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
